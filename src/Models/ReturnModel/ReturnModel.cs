@@ -1,0 +1,7 @@
+namespace Maui_Valnolor_Windows.Models.ReturnModel;
+
+public class ReturnModel<T>
+{
+    public T Data { get; set; }
+    public string Message { get; set; }
+}
