@@ -42,6 +42,7 @@ public partial class LoginWindow : Window
     {
         KillWireSockProcesses();
         await CheckWireSockInstallation();
+        await FillServerWireSockVersion();
         await CheckRememberMeStats();
     }
 
@@ -212,6 +213,7 @@ public partial class LoginWindow : Window
             mainPage.Show();
             this.Close();
         }
+        Loadingbar.Visibility = Visibility.Hidden;
         btn_login.IsEnabled = true;
     }
 
