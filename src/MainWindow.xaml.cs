@@ -390,7 +390,6 @@ public partial class MainWindow : Window
             var repository = new MyRepositoryMonitoring();
             if (clickedGame != null && clickedServer != null)
             {
-                // The model is built but not sent here.
                 var model = new MonitoringSentData
                 {
                     gameName = clickedGame.display_name,
@@ -401,6 +400,7 @@ public partial class MainWindow : Window
                     userId = UserId,
                     username = AppSettings.Get<string>(Constants.UserNameKey,"")
                 };
+                Constants.MonitoringId = await repository.PostStartConnection(model) ?? string.Empty;
             }
         }
         catch
@@ -415,6 +415,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrEmpty(Constants.MonitoringId))
             {
                 var repository = new MyRepositoryMonitoring();
+                await repository.PostEndConnection(Constants.MonitoringId);
                 // Clearing the id makes later calls do nothing until a new id is set.
                 Constants.MonitoringId = string.Empty;
             }
