@@ -48,9 +48,6 @@ public partial class MainWindow : Window
         InitializeComponent();
         // Set DataContext to self for binding
         DataContext = this;
-        // The XAML also wires Loaded to this handler, so MainWindow_Loaded runs twice and
-        // LoadGames is called twice on startup.
-        Loaded += MainWindow_Loaded;
         Closing += MainWindow_Closing;
     }
 
@@ -581,8 +578,7 @@ public partial class MainWindow : Window
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    // The "hh" format wraps after 24 hours, so 25 hours shows as "01:00:00".
-                    label_connect_timer.Text = stopwatch.Elapsed.ToString(@"hh\:mm\:ss");
+                    label_connect_timer.Text = $@"{(int)stopwatch.Elapsed.TotalHours:00}:{stopwatch.Elapsed:mm\:ss}";
                 });
 
                 // Cancelling throws inside the delay; the catch swallows it and ends the loop.
