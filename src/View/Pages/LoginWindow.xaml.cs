@@ -50,12 +50,12 @@ public partial class LoginWindow : Window
     {
         try
         {
-            int currentValnolorVersion = int.Parse(GetAppVersion().Replace(".", ""));
+            Version currentValnolorVersion = Version.Parse(GetAppVersion());
             var valnolorServerVersion = await GetValnolorVersionFromServer();
-            int latest_version_code = 0;
+            Version latest_version_code = new Version(0, 0);
             if (valnolorServerVersion != null)
             {
-                latest_version_code = int.Parse(valnolorServerVersion.latest_version.Replace(".", ""));
+                latest_version_code = Version.Parse(valnolorServerVersion.latest_version);
             }
             
             if (!WpfUtils.IsWireSockInstalled())
@@ -214,6 +214,7 @@ public partial class LoginWindow : Window
             this.Close();
         }
         Loadingbar.Visibility = Visibility.Hidden;
+        progressBar.BeginAnimation(ProgressBar.ValueProperty, null);
         btn_login.IsEnabled = true;
     }
 
@@ -224,7 +225,7 @@ public partial class LoginWindow : Window
             var installerPath = Path.Combine(Path.GetTempPath(), "wiresock-installer.exe");
             await WpfUtils.GetWiresockInstaller(installerPath);
             var process = new ProcessStartInfo { FileName = installerPath, UseShellExecute = true };
-            Process.Start(process);
+            Process.Start(process)?.Dispose();
         }
         catch (Exception ex)
         {
