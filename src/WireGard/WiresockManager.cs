@@ -20,6 +20,7 @@ internal class WiresockManager
     {
         KillOther();
         Kill();
+        ForceKill = false;
 
         for (int attempt = 0; attempt < MaxRetries; attempt++)
         {
@@ -74,6 +75,7 @@ internal class WiresockManager
                 }
                 else if (e.Data.Contains("WireSock WireGuard VPN Client is running already"))
                 {
+                    Application.Current.Dispatcher.Invoke(async () => await mainPage.UiFaildToConnect());
                     KillOther();
                     Kill();
                 }
