@@ -251,15 +251,12 @@ namespace WPF_Valnolor.Utils
 
                 await response.Content.CopyToAsync(fs, token);
             }
-            catch (OperationCanceledException)
+            catch (Exception)
             {
                 if (System.IO.File.Exists(filePath))
                     System.IO.File.Delete(filePath);
 
                 throw;
-            }
-            catch (Exception ex)
-            {
             }
         }
 
@@ -304,7 +301,8 @@ namespace WPF_Valnolor.Utils
         {
             try
             {
-                return GetWireSockRegKey().GetValue("InstallLocation").ToString() + "bin\\wiresock-client.exe";
+                using var key = GetWireSockRegKey();
+                return System.IO.Path.Combine(key.GetValue("InstallLocation").ToString(), "bin", "wiresock-client.exe");
             }
             catch (Exception ex)
             {
