@@ -39,6 +39,7 @@ public partial class MainWindow : Window
     private CancellationTokenSource cancellationTokenSource;
     private WiresockManager wiresockManager = new WiresockManager();
     private Stopwatch stopwatch = new Stopwatch();
+    private int gamesLoadCount;
     /// <summary>
     /// Window that lists games and servers, writes a tunnel config for the chosen server and drives
     /// the connect, connected and disconnect states through one manager instance.
@@ -113,11 +114,12 @@ public partial class MainWindow : Window
         {
             // A null or short name loads the full list; the search handler only passes text longer
             // than two characters.
+            var load = ++gamesLoadCount;
             var result = await new MyRepository().GetAllGames(gameName);
-            if (result != null)
+            if (result != null && load == gamesLoadCount)
             {
-                // Rapid typing can run several loads at once, and each one clears and refills the
-                // same collection.
+                // Rapid typing can run several loads at once; only the latest one clears and fills
+                // the collection.
                 GamesList.Clear();
                 foreach (var item in result.Data)
                 {
@@ -132,7 +134,7 @@ public partial class MainWindow : Window
                     };
 
                     // check duplicat
-                    if (!GamesList.Any(g => g.id == item.id))
+                    if (load == gamesLoadCount && !GamesList.Any(g => g.id == item.id))
                     {
                         GamesList.Add(imagePathLocal);
                     }
@@ -250,6 +252,7 @@ public partial class MainWindow : Window
         if (sender is FrameworkElement element && element.DataContext is GameModel model)
         {
             clickedGame = model;
+            SelectedBase64Config = string.Empty;
             loadingbar_server.Visibility = Visibility.Visible;
             await LoadServers(clickedGame.id.ToString());
             SetGameInfoInConnectPannel(clickedGame);
@@ -296,10 +299,14 @@ public partial class MainWindow : Window
             else
             {
                 SetServerInfoInConnectPannel(clickedServer);
-                // An empty config from the server keeps any previously stored config.
+                // An empty config from the server clears the stored one, so Connect asks for a server.
                 if (!string.IsNullOrEmpty(resultGetServerConfigInfo.Data.config))
                 {
                     SelectedBase64Config = resultGetServerConfigInfo.Data.config;
+                }
+                else
+                {
+                    SelectedBase64Config = string.Empty;
                 }
             }
 
@@ -347,8 +354,9 @@ public partial class MainWindow : Window
                 await PostEndConnectionToMonitoringServer();
             }
         }
-        catch
+        catch (Exception ex)
         {
+            await UiFaildToConnect("Exception: " + ex.Message);
         }
     }
 
