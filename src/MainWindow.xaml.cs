@@ -300,14 +300,7 @@ public partial class MainWindow : Window
             {
                 SetServerInfoInConnectPannel(clickedServer);
                 // An empty config from the server clears the stored one, so Connect asks for a server.
-                if (!string.IsNullOrEmpty(resultGetServerConfigInfo.Data.config))
-                {
-                    SelectedBase64Config = resultGetServerConfigInfo.Data.config;
-                }
-                else
-                {
-                    SelectedBase64Config = string.Empty;
-                }
+                SelectedBase64Config = resultGetServerConfigInfo.Data.config ?? string.Empty;
             }
 
         }
