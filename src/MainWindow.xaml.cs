@@ -123,7 +123,7 @@ public partial class MainWindow : Window
                 GamesList.Clear();
                 foreach (var item in result.Data)
                 {
-                    var imagePathLocal = new GameModel
+                    var game = new GameModel
                     {
                         id = item.id,
                         display_name = item.display_name,
@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                     // check duplicat
                     if (load == gamesLoadCount && !GamesList.Any(g => g.id == item.id))
                     {
-                        GamesList.Add(imagePathLocal);
+                        GamesList.Add(game);
                     }
                 }
             }
@@ -163,8 +163,8 @@ public partial class MainWindow : Window
         string uniqueFileName = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(imageUrl)))
             .Replace("-", "").ToLower() + extension;
 
-        string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        string cacheFolderPath = System.IO.Path.Combine(tempPath, "WPF_Valnolor", "Cache");
+        string appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        string cacheFolderPath = System.IO.Path.Combine(appDataPath, "WPF_Valnolor", "Cache");
 
         if (!Directory.Exists(cacheFolderPath))
         {
@@ -530,10 +530,8 @@ public partial class MainWindow : Window
             var fadeInAmin = new DoubleAnimation(0.0, 1.0, TimeSpan.FromMilliseconds(300));
             image_connect_state.BeginAnimation(OpacityProperty, fadeInAmin);
         }
-        catch (Exception ex)
+        catch
         {
-
-            var message = ex.Message;
         }
 
     }
@@ -593,8 +591,8 @@ public partial class MainWindow : Window
 
     private async Task<string> CreateConfFile()
     {
-        string tempPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-        string folderPath = System.IO.Path.Combine(tempPath, "WPF_Valnolor", "Configs");
+        string appDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+        string folderPath = System.IO.Path.Combine(appDataPath, "WPF_Valnolor", "Configs");
 
         if (!Directory.Exists(folderPath))
         {
