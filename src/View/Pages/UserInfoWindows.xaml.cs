@@ -37,8 +37,7 @@ namespace WPF_Valnolor.View.Pages
             {
                 var datastr = "dd MMMM yyyy";
                 label_email.Text = UserInfoModel.email;
-                var createdday = UserInfoModel.created_at.ToString(datastr);
-                label_createdday.Text = createdday;
+                label_createdday.Text = UserInfoModel.created_at.ToString(datastr);
 
                 subscription = UserInfoModel.subscription;
                 if (subscription != null)
@@ -47,44 +46,40 @@ namespace WPF_Valnolor.View.Pages
                     var imagename = subscription.subscription_type == "free" ? "bronze.png" : "gold.png";
                     SetImageSource(image_state, imagename);
                     //progressbar
-                    var dateTime1 = DateTime.UnixEpoch.AddSeconds(subscription.start_time);
-                    var dateTime2 = DateTime.UnixEpoch.AddSeconds(subscription.expiry_time);
-                    label_activeday.Text = dateTime1.ToString();
-                    label_expireday.Text = dateTime2.ToString();
-                    SetProgressBarValues(dateTime1, dateTime2);
+                    var startDate = DateTime.UnixEpoch.AddSeconds(subscription.start_time);
+                    var expiryDate = DateTime.UnixEpoch.AddSeconds(subscription.expiry_time);
+                    label_activeday.Text = startDate.ToString();
+                    label_expireday.Text = expiryDate.ToString();
+                    SetProgressBarValues(startDate, expiryDate);
                 }
 
 
             }
-            catch (Exception ex)
+            catch
             {
-                var errorMessage = ex.Message;
             }
 
         }
-        private void SetProgressBarValues(DateTime dateTime1, DateTime dateTime2)
+        private void SetProgressBarValues(DateTime startDate, DateTime expiryDate)
         {
             try
             {
-                int kalkan_suresi_gun_cinsinden = (dateTime2 - dateTime1).Days + 1;
+                int kalkan_suresi_gun_cinsinden = (expiryDate - startDate).Days + 1;
 
                 label_allday.Text = kalkan_suresi_gun_cinsinden.ToString();
-                var val = (dateTime2 - DateTime.Now).Days;
+                var val = (expiryDate - DateTime.Now).Days;
 
                 val = val < 0 ? 0 : val;
                 label_remainday.Text = val.ToString();
 
-                var kalan_kalkan = (double)0;
+                var kalan_kalkan = 0.0;
                 if (kalkan_suresi_gun_cinsinden > 0)
-                    kalan_kalkan = (double)val / (double)kalkan_suresi_gun_cinsinden;
+                    kalan_kalkan = (double)val / kalkan_suresi_gun_cinsinden;
 
                 progressbar.Value = kalan_kalkan * 100;
             }
-            catch (Exception ex)
+            catch
             {
-
-
-
             }
 
         }
