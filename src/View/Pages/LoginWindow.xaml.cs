@@ -17,7 +17,7 @@ namespace WPF_Valnolor.View.Pages;
 
 public partial class LoginWindow : Window
 {
-    public static int CODE = -1;
+    public static int InstallerExitCode = -1;
 
     private int ServerWireSockVersion { get; set; } = -1;
     
@@ -52,10 +52,10 @@ public partial class LoginWindow : Window
         {
             Version currentValnolorVersion = Version.Parse(GetAppVersion());
             var valnolorServerVersion = await GetValnolorVersionFromServer();
-            Version latest_version_code = new Version(0, 0);
+            Version latestValnolorVersion = new Version(0, 0);
             if (valnolorServerVersion != null)
             {
-                latest_version_code = Version.Parse(valnolorServerVersion.latest_version);
+                latestValnolorVersion = Version.Parse(valnolorServerVersion.latest_version);
             }
             
             if (!WpfUtils.IsWireSockInstalled())
@@ -64,7 +64,7 @@ public partial class LoginWindow : Window
             }
             else
             {
-                if (currentValnolorVersion < latest_version_code)
+                if (currentValnolorVersion < latestValnolorVersion)
                 {
                     MessageBox.Show("Update Now! A New Version is Available ", "Update Required", MessageBoxButton.OK, MessageBoxImage.Warning);
                     WpfUtils.OpenBrowser();
@@ -146,7 +146,7 @@ public partial class LoginWindow : Window
             var process = new Process { StartInfo = new ProcessStartInfo { FileName = installerPath, Arguments = "/silent", UseShellExecute = true } };
             process.Start();
             process.WaitForExit();
-            CODE = process.ExitCode;
+            InstallerExitCode = process.ExitCode;
 
             File.Delete(installerPath);
            
@@ -224,8 +224,8 @@ public partial class LoginWindow : Window
         {
             var installerPath = Path.Combine(Path.GetTempPath(), "wiresock-installer.exe");
             await WpfUtils.GetWiresockInstaller(installerPath);
-            var process = new ProcessStartInfo { FileName = installerPath, UseShellExecute = true };
-            Process.Start(process)?.Dispose();
+            var startInfo = new ProcessStartInfo { FileName = installerPath, UseShellExecute = true };
+            Process.Start(startInfo)?.Dispose();
         }
         catch (Exception ex)
         {
@@ -284,11 +284,11 @@ public partial class LoginWindow : Window
 
             if (isRememberUserExist)
             {
-                var e = AppSettings.Get<String>(Constants.UserNameKey);
-                var p = AppSettings.Get<String>(Constants.PasswordKey);
+                var email = AppSettings.Get<String>(Constants.UserNameKey);
+                var password = AppSettings.Get<String>(Constants.PasswordKey);
 
                 var repo = new MyRepository();
-                var result = await repo.UserLogin(new LoginModel { email = e, password = p });
+                var result = await repo.UserLogin(new LoginModel { email = email, password = password });
 
                 if (result == true)
                 {
