@@ -66,7 +66,7 @@ namespace WPF_Valnolor.Utils
                 string json = JsonSerializer.Serialize(_settings, options);
                 File.WriteAllText(FilePath, json);
             }
-            catch (Exception ex)
+            catch
             {
             }
         }

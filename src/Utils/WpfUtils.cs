@@ -58,8 +58,8 @@ namespace WPF_Valnolor.Utils
 
         public static Color GetColorFromResource(string key, Application app)
         {
-            var brush = app.Resources[key];
-            if (brush is Color color)
+            var resource = app.Resources[key];
+            if (resource is Color color)
                 return color;
 
             return Colors.Transparent;
@@ -304,7 +304,7 @@ namespace WPF_Valnolor.Utils
                 using var key = GetWireSockRegKey();
                 return System.IO.Path.Combine(key.GetValue("InstallLocation").ToString(), "bin", "wiresock-client.exe");
             }
-            catch (Exception ex)
+            catch
             {
                 return string.Empty;
             }
