@@ -16,7 +16,7 @@ namespace WPF_Valnolor.Utils
 
         public const string BaseUrlMonitoringApi = "https://mon.netboost.example";
         public const string StaticUrlPathMonitoringApi = "/api/ConnectionLog/";
-        public const string TokenSalt = "Bearer";
+        public const string TokenScheme = "Bearer";
 
 
     }

@@ -23,7 +23,7 @@ public class MyRepository
     internal static async Task<HttpResponseMessage> SendAsync(HttpMethod method, string url, object? body = null)
     {
         using var request = new HttpRequestMessage(method, url);
-        request.Headers.Authorization = new AuthenticationHeaderValue(Constants.TokenSalt, Constants.Token);
+        request.Headers.Authorization = new AuthenticationHeaderValue(Constants.TokenScheme, Constants.Token);
         if (body != null)
         {
             request.Content = JsonContent.Create(body);
